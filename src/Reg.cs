@@ -17,10 +17,10 @@ namespace Reg
         /// <summary>
         /// These are the predefined root key handle values passed to the native registry calls.
         /// </summary>
-        public static nuint HKCR = new nuint(0x80000000);
-        public static nuint HKCU = new nuint(0x80000001);
-        public static nuint HKLM = new nuint(0x80000002);
-        public static nuint HKU = new nuint(0x80000003);
+        public static nuint HKCR = new UIntPtr(0x80000000);
+        public static nuint HKCU = new UIntPtr(0x80000001);
+        public static nuint HKLM = new UIntPtr(0x80000002);
+        public static nuint HKU = new UIntPtr(0x80000003);
 
 
         [DllImport("coredll.dll")]
@@ -161,7 +161,7 @@ namespace Reg
                 bool ret;
                 // Appending needs an existing file with a WinCEReg root. If the file is missing,
                 // the switch falls back to a fresh export that creates it.
-                if (String.Compare(args[0], "/S+", true) == 0 && File.Exists(fname))
+                if ((String.Compare(args[0], "/S+", true) == 0 || String.Compare(args[0], "-S+", true) == 0) && File.Exists(fname))
                 {
                     ret = reg.AppendReg(regkey, fname);
                 }
