@@ -440,7 +440,10 @@ namespace Reg
                 string[] keysname = key.GetSubKeyNames();
                 foreach (string keyname in keysname)
                 {
-                    BrowseKey(key.OpenSubKey(keyname), child);
+                    using (RegistryKey subkey = key.OpenSubKey(keyname))
+                    {
+                        BrowseKey(subkey, child);
+                    }
                 }
             }
 
@@ -478,7 +481,10 @@ namespace Reg
                 string[] keysname = key.GetSubKeyNames();
                 foreach (string keyname in keysname)
                 {
-                    BrowseKey(key.OpenSubKey(keyname), xml);
+                    using (RegistryKey subkey = key.OpenSubKey(keyname))
+                    {
+                        BrowseKey(subkey, xml);
+                    }
                 }
                 xml.WriteEndElement();
             }
@@ -552,7 +558,7 @@ namespace Reg
                 }
                 try
                 {
-                    xmltxt = new XmlTextWriter(file, Encoding.Default);
+                    xmltxt = new XmlTextWriter(file, Encoding.UTF8);
                     xmltxt.Formatting = System.Xml.Formatting.Indented;
                     xmltxt.WriteStartElement(REGHEADER);
                     BrowseKey(skey, xmltxt);
@@ -590,7 +596,7 @@ namespace Reg
                 bool ok = true;
                 try
                 {
-                    xmltxt = new XmlTextWriter(file, Encoding.Default);
+                    xmltxt = new XmlTextWriter(file, Encoding.UTF8);
                     xmltxt.Formatting = Formatting.Indented;
                     xmltxt.WriteStartElement(REGHEADER);
                 }
@@ -689,13 +695,21 @@ namespace Reg
                                     try
                                     {
                                         // CreateSubKey also opens an existing key. Missing keys
-                                        // are created before their values are set.
+                                        // are created before their values are set. The key of the
+                                        // previous Key element is closed first.
+                                        if (srk != null)
+                                        {
+                                            srk.Close();
+                                        }
                                         srk = rk.CreateSubKey(key);
                                         rk.Flush();
                                         rk.Close();
                                     }
                                     catch
                                     {
+                                        // A key that cannot be created ends the import, so its
+                                        // values are not written into the previous key.
+                                        throw;
                                     }
                                     Console.Write(".");
                                 }

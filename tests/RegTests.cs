@@ -207,6 +207,15 @@ namespace Reg.Tests
             Assert.Equal(255, code);
             Assert.Contains("Import operation, failed.", output);
 
+            // A key name over 255 chars cannot be created: its value must not land in the key before.
+            System.IO.File.WriteAllText(File("bad.xml"),
+                "<WinCEReg><Key Name=\"HKEY_LOCAL_MACHINE\\Good\" /><Key Name=\"HKEY_LOCAL_MACHINE\\" + new string('k', 300) + "\">" +
+                "<Value Name=\"Stray\" Type=\"1\" Data=\"x\" /></Key></WinCEReg>");
+            (code, output) = Run("/R", File("bad.xml"));
+            Assert.Equal(255, code);
+            Assert.Contains("Import operation, failed.", output);
+            using (var key = Registry.LocalMachine.OpenSubKey("Good")) Assert.Null(key.GetValue("Stray"));
+
             Create("Other").Close();
             System.IO.File.WriteAllText(File("other.xml"), "<Other />");
             (code, output) = Run("/S+", @"HKEY_LOCAL_MACHINE\Other", File("other.xml"));
