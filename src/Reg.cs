@@ -17,10 +17,10 @@ namespace Reg
         /// <summary>
         /// These are the predefined root key handle values passed to the native registry calls.
         /// </summary>
-        public static nuint HKCR = new UIntPtr(0x80000000);
-        public static nuint HKCU = new UIntPtr(0x80000001);
-        public static nuint HKLM = new UIntPtr(0x80000002);
-        public static nuint HKU = new UIntPtr(0x80000003);
+        public static nuint HKCR = 0x80000000;
+        public static nuint HKCU = 0x80000001;
+        public static nuint HKLM = 0x80000002;
+        public static nuint HKU = 0x80000003;
 
 
         [DllImport("coredll.dll")]
