@@ -276,7 +276,7 @@ namespace Reg
                 int sep = key.IndexOf('\\');
                 if (sep != -1)
                 {
-                    string subkey = key.Substring(key.IndexOf('\\'));
+                    string subkey = key.Substring(sep);
                     if (subkey.Length > 1)
                     {
                         key = (subkey.Substring(1));
@@ -320,7 +320,7 @@ namespace Reg
                 int sep = key.IndexOf('\\');
                 if (sep != -1)
                 {
-                    string subkey = key.Substring(key.IndexOf('\\'));
+                    string subkey = key.Substring(sep);
                     if (subkey.Length > 1)
                     {
                         return (root.OpenSubKey(subkey.Substring(1)));
