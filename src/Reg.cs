@@ -748,11 +748,9 @@ namespace Reg
                                             // Only the bytes actually decoded (i) are turned into
                                             // text before splitting back into the separate
                                             // strings.
-                                            string test = Encoding.Unicode.GetString(ddata, 0, i);
-                                            char[] sep = new char[1];
-                                            sep[0] = (char)0;
-                                            string[] parse = test.Split(sep);
-                                            Registry.SetValue(srk.Name, name, parse, kind);
+                                            string text = Encoding.Unicode.GetString(ddata, 0, i);
+                                            string[] strings = text.Split('\0');
+                                            Registry.SetValue(srk.Name, name, strings, kind);
                                             break;
 
                                         case RegistryValueKind.Unknown:
