@@ -437,8 +437,8 @@ namespace Reg
                     valuexml.SetAttribute("Data", GetValueData(key.GetValue(valuename), valuekind));
                     child.AppendChild(valuexml);
                 }
-                string[] keysname = key.GetSubKeyNames();
-                foreach (string keyname in keysname)
+                string[] subkeynames = key.GetSubKeyNames();
+                foreach (string keyname in subkeynames)
                 {
                     using (RegistryKey subkey = key.OpenSubKey(keyname))
                     {
@@ -478,8 +478,8 @@ namespace Reg
                     xml.WriteEndElement();
                 }
 
-                string[] keysname = key.GetSubKeyNames();
-                foreach (string keyname in keysname)
+                string[] subkeynames = key.GetSubKeyNames();
+                foreach (string keyname in subkeynames)
                 {
                     using (RegistryKey subkey = key.OpenSubKey(keyname))
                     {
