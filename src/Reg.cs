@@ -692,25 +692,18 @@ namespace Reg
                                 if (rk != null)
                                 {
 
-                                    try
+                                    // CreateSubKey also opens an existing key. Missing keys
+                                    // are created before their values are set. The key of the
+                                    // previous Key element is closed first. A key that cannot be
+                                    // created throws and ends the import, so its values are not
+                                    // written into the previous key.
+                                    if (srk != null)
                                     {
-                                        // CreateSubKey also opens an existing key. Missing keys
-                                        // are created before their values are set. The key of the
-                                        // previous Key element is closed first.
-                                        if (srk != null)
-                                        {
-                                            srk.Close();
-                                        }
-                                        srk = rk.CreateSubKey(key);
-                                        rk.Flush();
-                                        rk.Close();
+                                        srk.Close();
                                     }
-                                    catch
-                                    {
-                                        // A key that cannot be created ends the import, so its
-                                        // values are not written into the previous key.
-                                        throw;
-                                    }
+                                    srk = rk.CreateSubKey(key);
+                                    rk.Flush();
+                                    rk.Close();
                                     Console.Write(".");
                                 }
                             }
